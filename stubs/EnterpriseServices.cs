@@ -42,18 +42,20 @@ namespace System.EnterpriseServices
             ServicedComponent component = null;
             lock (free)
             {
-                if (!free.ContainsKey(serverType))
+                Stack<ServicedComponent> pool;
+                if (!free.TryGetValue(serverType, out pool))
                 {
-                    free.Add(serverType, new Stack<ServicedComponent>());
+                    pool = new Stack<ServicedComponent>();
+                    free.Add(serverType, pool);
                     created.Add(serverType, 0);
                 }
-                while (free[serverType].Count == 0 && created[serverType] >= MaxPoolSize)
+                while (pool.Count == 0 && created[serverType] >= MaxPoolSize)
                 {
                     Monitor.Wait(free);
                 }
-                if (free[serverType].Count > 0)
+                if (pool.Count > 0)
                 {
-                    component = free[serverType].Pop();
+                    component = pool.Pop();
                 }
                 else
                 {
