@@ -26,23 +26,25 @@ namespace Microsoft.RfidComWrapper
 
         /// <summary>
         /// The polling loop starts at construction and runs on a pool thread until Dispose sets
-        /// disposed; it only dequeues tags while tracking is on.
+        /// disposed or the wrapper is collected; it only dequeues tags while tracking is on.
         /// </summary>
         public RfidWrapper()
         {
-            ThreadPool.QueueUserWorkItem(new WaitCallback(ReadRfidEvents));
+            ThreadPool.QueueUserWorkItem(new WaitCallback(ReadRfidEvents), new WeakReference(this));
         }
 
 
         /// <summary>
         /// Polls the pooled RfidServicedWrapper every 500 ms and raises NewTag for at most one tag
-        /// per pass, so a burst of tags is delivered at two per second.
+        /// per pass, so a burst of tags is delivered at two per second. It holds the wrapper only
+        /// weakly between passes, so a client that releases it without Dispose lets it be collected.
         /// </summary>
-        private void ReadRfidEvents(object state)
+        private static void ReadRfidEvents(object state)
         {
-            while (!disposed)
+            RfidWrapper wrapper;
+            while ((wrapper = ((WeakReference)state).Target as RfidWrapper) != null && !wrapper.disposed)
             {
-                if (eventsTracking)
+                if (wrapper.eventsTracking)
                 {
                     try
                     {
@@ -58,7 +60,7 @@ namespace Microsoft.RfidComWrapper
                         {
                             // Copies the delegate first so a client unsubscribing between the null
                             // check and the call cannot cause a null invocation.
-                            NewTagEventHandler newTagHandler = NewTag;
+                            NewTagEventHandler newTagHandler = wrapper.NewTag;
                             if (newTagHandler != null)
                             {
                                 newTagHandler(tag);
@@ -70,9 +72,10 @@ namespace Microsoft.RfidComWrapper
                         // Errors from the loop land in the same ErrorCode and ErrorMessage a
                         // client call may be reading, so they can overwrite or be overwritten by
                         // that call's result.
-                        HandleError(error);
+                        wrapper.HandleError(error);
                     }
                 }
+                wrapper = null;
                 Thread.Sleep(500);
             }
         }
