@@ -46,8 +46,8 @@ namespace Microsoft.RfidComWrapper
         }
 
         /// <summary>
-        /// Takes the oldest tag first, so tags arrive in the order they were placed; returns null
-        /// when the queue is empty.
+        /// Takes the newest tag first, so under load older tags wait longest; returns null when the
+        /// queue is empty.
         /// </summary>
         public RfidTagWrapper ReadTag()
         {
@@ -55,8 +55,8 @@ namespace Microsoft.RfidComWrapper
             {
                 if (tagQueue.Count > 0)
                 {
-                    RfidTagWrapper tag = tagQueue[0];
-                    tagQueue.RemoveAt(0);
+                    RfidTagWrapper tag = tagQueue[tagQueue.Count - 1];
+                    tagQueue.RemoveAt(tagQueue.Count - 1);
                     return tag;
                 }
             }

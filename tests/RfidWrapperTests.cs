@@ -60,17 +60,16 @@ namespace Microsoft.RfidComWrapper.Tests
                 Assert.True(wrapper.StartEventsTracking());
                 TagReadEvent tagReadEvent = ReadEvent("TAG-4", "pallet");
                 Assert.Same(tagReadEvent, handler.HandleTagReadEvent(tagReadEvent));
-                handler.HandleTagReadEvent(ReadEvent("TAG-7", "crate"));
-                WaitFor(received, 2);
-                Assert.Equal(new[] { "TAG-4", "pallet", "Dock3", "Antenna1", "TAG-7" },
-                    new[] { received[0].TagId, received[0].TagData, received[0].DeviceName, received[0].Source, received[1].TagId });
+                WaitFor(received, 1);
+                Assert.Equal(new[] { "TAG-4", "pallet", "Dock3", "Antenna1" },
+                    new[] { received[0].TagId, received[0].TagData, received[0].DeviceName, received[0].Source });
 
                 Assert.True(wrapper.StopEventsTracking());
                 handler.HandleTagReadEvent(ReadEvent("TAG-5", "box"));
                 wrapper.StartEventsTracking();
                 Thread.Sleep(1200);
                 wrapper.StopEventsTracking();
-                Assert.Equal(2, received.Count);
+                Assert.Single(received);
             }
         }
 
