@@ -63,13 +63,21 @@ namespace Microsoft.RfidComWrapper.Tests
                 WaitFor(received, 1);
                 Assert.Equal(new[] { "TAG-4", "pallet", "Dock3", "Antenna1" },
                     new[] { received[0].TagId, received[0].TagData, received[0].DeviceName, received[0].Source });
+                // While the one pooled object is held, the polling loop waits for it, so both tags are queued first.
+                using (RfidServicedWrapper held = new RfidServicedWrapper())
+                {
+                    held.PlaceTag(new RfidTagWrapper(DateTime.Now, "Antenna1", "Dock3", "crate", "TAG-7"));
+                    held.PlaceTag(new RfidTagWrapper(DateTime.Now, "Antenna1", "Dock3", "bin", "TAG-8"));
+                }
+                WaitFor(received, 3);
+                Assert.Equal(new[] { "TAG-8", "TAG-7" }, new[] { received[1].TagId, received[2].TagId });
 
                 Assert.True(wrapper.StopEventsTracking());
                 handler.HandleTagReadEvent(ReadEvent("TAG-5", "box"));
                 wrapper.StartEventsTracking();
                 Thread.Sleep(1200);
                 wrapper.StopEventsTracking();
-                Assert.Single(received);
+                Assert.Equal(3, received.Count);
             }
         }
 
